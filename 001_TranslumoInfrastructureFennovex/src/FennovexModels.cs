@@ -139,4 +139,112 @@ namespace Translumo.Infrastructure.Fennovex
             RequiresAccountScreen = requiresAccountScreen;
         }
     }
+
+    public sealed class FennovexErrorResponse
+    {
+        [JsonPropertyName("code")]
+        public string Code { get; set; }
+
+        [JsonPropertyName("message")]
+        public string Message { get; set; }
+
+        [JsonPropertyName("error")]
+        public string Error { get; set; }
+
+        [JsonPropertyName("notice")]
+        public string Notice { get; set; }
+
+        [JsonPropertyName("downloadUrl")]
+        public string DownloadUrl { get; set; }
+
+        [JsonPropertyName("minRequiredVersion")]
+        public string MinRequiredVersion { get; set; }
+
+        [JsonPropertyName("retryAfterSeconds")]
+        public int? RetryAfterSeconds { get; set; }
+
+        [JsonPropertyName("remainingSeconds")]
+        public long? RemainingSeconds { get; set; }
+
+        [JsonPropertyName("balanceSeconds")]
+        public long? BalanceSeconds { get; set; }
+    }
+
+    public sealed class FennovexSpeechResponse
+    {
+        [JsonPropertyName("ok")]
+        public bool Ok { get; set; }
+
+        [JsonPropertyName("hasSpeech")]
+        public bool HasSpeech { get; set; }
+
+        [JsonPropertyName("originalText")]
+        public string OriginalText { get; set; }
+
+        [JsonPropertyName("translatedText")]
+        public string TranslatedText { get; set; }
+
+        /// <summary>
+        /// The relay's own report of whether the line was translated; null when it sends none.
+        /// </summary>
+        [JsonPropertyName("translated")]
+        public bool? Translated { get; set; }
+
+        [JsonPropertyName("chargedSeconds")]
+        public long ChargedSeconds { get; set; }
+
+        /// <summary>
+        /// Null when the relay sends no balance, so the cached balance is left as it is.
+        /// </summary>
+        [JsonPropertyName("remainingSeconds")]
+        public long? RemainingSeconds { get; set; }
+    }
+
+    public sealed class FennovexTokenRequest
+    {
+        [JsonPropertyName("code")]
+        public string Code { get; set; }
+
+        [JsonPropertyName("verifier")]
+        public string Verifier { get; set; }
+
+        [JsonPropertyName("installId")]
+        public string InstallId { get; set; }
+
+        [JsonPropertyName("appVersion")]
+        public string AppVersion { get; set; }
+    }
+
+    public sealed class FennovexTokenResponse
+    {
+        [JsonPropertyName("token")]
+        public string Token { get; set; }
+
+        [JsonPropertyName("license")]
+        public FennovexLicenseAnswer License { get; set; }
+    }
+
+    public sealed class FennovexLicenseAnswer
+    {
+        [JsonPropertyName("user")]
+        public FennovexLicenseUser User { get; set; }
+
+        [JsonPropertyName("plan")]
+        public FennovexLicensePlan Plan { get; set; }
+    }
+
+    public sealed class FennovexLicenseUser
+    {
+        [JsonPropertyName("name")]
+        public string Name { get; set; }
+
+        [JsonPropertyName("email")]
+        public string Email { get; set; }
+    }
+
+    public sealed class FennovexLicensePlan
+    {
+        [JsonPropertyName("name")]
+        public string Name { get; set; }
+    }
 }

@@ -14,7 +14,6 @@ using Translumo.Processing.Interfaces;
 using Translumo.TTS;
 using Translumo.TTS.Engines;
 using Translumo.Translation.Configuration;
-using Translumo.Utils;
 
 namespace Translumo.Processing
 {

@@ -36,7 +36,7 @@ public static class GameAudioLevelMonitor
             if (renderDevice == null)
                 return 0f;
 
-            if (sourceType == AudioCaptureSourceType.Process)
+            if (sourceType == AudioCaptureSourceType.ProcessLoopback)
                 return SampleProcessSessionPeak(renderDevice, targetProcessId, targetProcessName);
 
             return ClampNormalized(renderDevice.AudioMeterInformation?.MasterPeakValue ?? 0f);
