@@ -22,12 +22,27 @@ namespace GamersTranslate.Tests
         public static async Task<TestApp> CreateAsync()
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("gt-data").FullName);
+            StandIns.UseBrowser(StandIns.StubsFolder);
             var testApp = new TestApp();
             testApp.App = await GamersTranslateApp.CreateAsync(testApp.Output);
             return testApp;
         }
 
         public Task<bool> RunAsync(string command) => App.ExecuteAsync(command);
+
+        public string InstallId => App.FennovexSession.InstallId;
+
+        /// <summary>
+        /// Connects through the browser stand-in and, when asked, gives the account time with the
+        /// stand-in's test-only call.
+        /// </summary>
+        public async Task ConnectAsync(long seconds = 0, int afkIdlePauseSeconds = 300)
+        {
+            StandIns.Fennovex.SetAccount(InstallId, "active", afkIdlePauseSeconds);
+            StandIns.Fennovex.AddTime(InstallId, seconds);
+            await RunAsync("connect");
+            Assert.True(App.FennovexSession.IsConnected, Output.ToString());
+        }
 
         public void Dispose() => App.Dispose();
     }

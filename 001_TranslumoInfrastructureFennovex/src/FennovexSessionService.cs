@@ -26,13 +26,18 @@ namespace Translumo.Infrastructure.Fennovex
         private static readonly Regex SourceLanguageRegex = new Regex("^[a-z]{2,3}$", RegexOptions.Compiled);
         private static readonly Regex TargetLanguageRegex = new Regex("^[a-z]{2,3}(-[A-Za-z]{2,4})?$", RegexOptions.Compiled);
 
-        private const string ApiBaseUrl = "https://api.fennovex.com/v1";
-        private const string DefaultRelayUrl = "https://relay.fennovex.com";
-        private const string ConnectLandingPage = "https://fennovex.com/connect";
+        /// <summary>
+        /// When FENNOVEX_BASE_URL is set, every Fennovex address below keeps its path but goes to
+        /// that base URL instead, e.g. http://127.0.0.1:5080/v1/app/status.
+        /// </summary>
+        private static readonly string? BaseUrlOverride = Environment.GetEnvironmentVariable("FENNOVEX_BASE_URL")?.TrimEnd('/');
+        private static readonly string ApiBaseUrl = AtBaseUrl("https://api.fennovex.com/v1");
+        private static readonly string DefaultRelayUrl = AtBaseUrl("https://relay.fennovex.com");
+        private static readonly string ConnectLandingPage = AtBaseUrl("https://fennovex.com/connect");
         private const string ProductSlug = "gamers-translate";
-        private const string ProductPageUrl = "https://fennovex.com/software/gamers-translate";
-        private const string AccountUrl = "https://fennovex.com/account";
-        private const string DevicesUrl = "https://fennovex.com/account/devices";
+        private static readonly string ProductPageUrl = AtBaseUrl("https://fennovex.com/software/gamers-translate");
+        private static readonly string AccountUrl = AtBaseUrl("https://fennovex.com/account");
+        private static readonly string DevicesUrl = AtBaseUrl("https://fennovex.com/account/devices");
         private const int MaxAudioBytes = 4 * 1024 * 1024;
 
         private readonly ILogger<FennovexSessionService>? _logger;
@@ -286,7 +291,7 @@ namespace Translumo.Infrastructure.Fennovex
                         _overrideDownloadUrl,
                         _currentStatus?.DownloadUrl,
                         _cachedTicket?.App?.DownloadUrl,
-                        "https://fennovex.com/software/gamers-translate");
+                        ProductPageUrl);
                 }
             }
         }
@@ -1517,6 +1522,11 @@ namespace Translumo.Infrastructure.Fennovex
                 }
             }
             return string.Empty;
+        }
+
+        private static string AtBaseUrl(string url)
+        {
+            return string.IsNullOrWhiteSpace(BaseUrlOverride) ? url : BaseUrlOverride + new Uri(url).AbsolutePath.TrimEnd('/');
         }
 
         private static void OpenExternalUrl(string url)

@@ -64,21 +64,29 @@ namespace Translumo.App
         }
 
         /// <summary>
-        /// Reads commands until quit or the end of input. A command still running, such as a
-        /// browser sign-in, does not hold up the next one, so it can be cancelled.
+        /// Reads commands until quit or the end of input. A browser sign-in runs on while the next
+        /// commands are read, so that it can be cancelled; it is cancelled at the end.
         /// </summary>
         public async Task RunAsync(TextReader input)
         {
             _output.WriteLine(Usage);
+            Task connecting = Task.CompletedTask;
             string line;
             while ((line = await input.ReadLineAsync()) != null)
             {
                 var command = ExecuteAsync(line);
-                if (command.IsCompleted && !await command)
+                if (string.Equals(line.Trim(), "connect", StringComparison.OrdinalIgnoreCase))
                 {
-                    return;
+                    connecting = command;
+                }
+                else if (!await command)
+                {
+                    break;
                 }
             }
+
+            FennovexSession.CancelConnect();
+            await connecting;
         }
 
         /// <summary>
