@@ -39,20 +39,34 @@ namespace GamersTranslate.Tests
         /// </summary>
         public static void UseBrowser(string folder)
         {
-            var path = Environment.GetEnvironmentVariable("PATH").Split(':').Where(p => p != StubsFolder && !p.Contains("gt-browser"));
+            var path = Environment.GetEnvironmentVariable("PATH").Split(':').Where(p => p != StubsFolder && !p.Contains("gt-bin"));
             Environment.SetEnvironmentVariable("PATH", string.Join(':', path.Prepend(folder)));
         }
 
         /// <summary>
         /// Puts a test's own browser first on PATH: a shell script run with the address as $1.
         /// </summary>
-        public static void UseBrowserScript(string script)
+        public static void UseBrowserScript(string script) => UseProgram("xdg-open", script);
+
+        /// <summary>
+        /// Puts a program that records its arguments, one per line, first on PATH; returns the
+        /// file they are recorded in.
+        /// </summary>
+        public static string RecordProgram(string name)
         {
-            var folder = Directory.CreateTempSubdirectory("gt-browser").FullName;
-            var file = Path.Combine(folder, "xdg-open");
+            var record = Path.GetTempFileName();
+            UseProgram(name, $"printf '%s\\n' \"$@\" >> {record}");
+            return record;
+        }
+
+        private static void UseProgram(string name, string script)
+        {
+            var folder = Directory.CreateTempSubdirectory("gt-bin").FullName;
+            var file = Path.Combine(folder, name);
             File.WriteAllText(file, "#!/bin/sh\n" + script + "\n");
             File.SetUnixFileMode(file, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-            UseBrowser(folder);
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", folder + ":" + path);
         }
     }
 }

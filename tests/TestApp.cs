@@ -23,6 +23,8 @@ namespace GamersTranslate.Tests
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("gt-data").FullName);
             StandIns.UseBrowser(StandIns.StubsFolder);
+            Environment.SetEnvironmentVariable("STANDIN_SPEAKERS_WAV", null);
+            Environment.SetEnvironmentVariable("STANDIN_MICROPHONE_WAV", null);
             var testApp = new TestApp();
             testApp.App = await GamersTranslateApp.CreateAsync(testApp.Output);
             return testApp;
@@ -31,6 +33,11 @@ namespace GamersTranslate.Tests
         public Task<bool> RunAsync(string command) => App.ExecuteAsync(command);
 
         public string InstallId => App.FennovexSession.InstallId;
+
+        /// <summary>
+        /// File recording what espeak-ng was asked to speak.
+        /// </summary>
+        public string Spoken { get; set; }
 
         /// <summary>
         /// Connects through the browser stand-in and, when asked, gives the account time with the

@@ -30,6 +30,8 @@ namespace FennovexStandIn
         private readonly Dictionary<string, Account> _tokens = new Dictionary<string, Account>();
         private readonly Dictionary<string, Ticket> _tickets = new Dictionary<string, Ticket>();
         private readonly List<string> _pagesServed = new List<string>();
+        private readonly Queue<int> _speechDelaysMs = new Queue<int>();
+        private int _speechRequests;
 
         public static WebApplication Build(string url, FennovexStandInServer server)
         {
@@ -85,6 +87,31 @@ namespace FennovexStandIn
                 foreach (var ticket in _tickets.Values)
                 {
                     ticket.ExpiresAt = DateTimeOffset.UtcNow;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Test-only: the next relay answers wait this long each, in order.
+        /// </summary>
+        public void DelayNextSpeech(params int[] delaysMs)
+        {
+            lock (_lock)
+            {
+                foreach (var delay in delaysMs)
+                {
+                    _speechDelaysMs.Enqueue(delay);
+                }
+            }
+        }
+
+        public int SpeechRequests
+        {
+            get
+            {
+                lock (_lock)
+                {
+                    return _speechRequests;
                 }
             }
         }
@@ -223,6 +250,13 @@ namespace FennovexStandIn
             var form = await request.ReadFormAsync();
             var (seconds, rmsDb, peak) = MeasureWav(form.Files["audio"]);
             var target = form["targetLanguage"].ToString();
+            int delayMs;
+            lock (_lock)
+            {
+                _speechRequests++;
+                _speechDelaysMs.TryDequeue(out delayMs);
+            }
+            await Task.Delay(delayMs);
             lock (_lock)
             {
                 if (!_tickets.TryGetValue(Bearer(request), out var ticket) || ticket.ExpiresAt <= DateTimeOffset.UtcNow)
