@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Translumo.Infrastructure.Fennovex;
@@ -21,11 +22,12 @@ namespace Translumo.App
     /// </summary>
     public sealed class GamersTranslateApp : IDisposable
     {
-        private const string Usage = "Commands: connect | cancel | account | signout | buy | dashboard | devices | product | download | start | stop | reset | once | set <Setting> <Value> | level | quit";
+        private const string Usage = "Commands: connect | cancel | account | signout | buy | dashboard | devices | product | download | start | stop | reset | once | set <Setting> <Value> | level | transcribe <wav file> | quit";
 
         private readonly TextWriter _output;
         private readonly ILoggerFactory _loggerFactory;
         private readonly object[] _configurations;
+        private readonly GameAudioTranscriber _transcriber;
 
         private GamersTranslateApp(TextWriter output)
         {
@@ -45,6 +47,7 @@ namespace Translumo.App
                 LanguageService,
                 FennovexSession,
                 _loggerFactory.CreateLogger<TranslationProcessingService>());
+            _transcriber = new GameAudioTranscriber(_loggerFactory.CreateLogger<GameAudioTranscriber>());
             _configurations = new object[] { TranslationConfiguration, TextProcessingConfiguration, TtsConfiguration };
             FennovexSession.TranslationBlocked += OnTranslationBlocked;
         }
@@ -159,6 +162,12 @@ namespace Translumo.App
                             TranslationConfiguration.TargetProcessId,
                             TranslationConfiguration.TargetProcessName);
                         _output.WriteLine($"Level ({TranslationConfiguration.AudioSourceType}): {level:0.00}");
+                        break;
+                    case "transcribe" when words.Length > 1:
+                        var isoCode = LanguageService.GetLanguageDescriptor(TranslationConfiguration.TranslateFromLang)?.IsoCode;
+                        var transcript = await _transcriber.TranscribeDetailedAsync(
+                            File.ReadAllBytes(string.Join(' ', words.Skip(1))), TranslationConfiguration, isoCode, CancellationToken.None);
+                        _output.WriteLine($"Transcript: {transcript.Text}" + (transcript.ApiSpeakerId.HasValue ? $" (speaker {transcript.ApiSpeakerId})" : string.Empty));
                         break;
                     case "quit":
                         return false;

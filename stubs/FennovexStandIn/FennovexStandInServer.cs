@@ -3,7 +3,9 @@
 // per account (one account per install id). Billing answers unpaid: a new account has 0 seconds,
 // and no endpoint, argument or setting adds time; only a test's own in-process call does. The
 // relay cannot recognise or translate speech: it measures the clip and answers text computed from
-// its length and level.
+// its length and level. The same server stands in for the cloud speech-to-text services the
+// transcriber calls (an OpenAI-compatible /v1/audio/transcriptions and ElevenLabs' /v1/speech-to-text
+// as sent to a host other than api.elevenlabs.io), answering text and scores computed the same way.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -32,6 +34,8 @@ namespace FennovexStandIn
         private readonly List<string> _pagesServed = new List<string>();
         private readonly Queue<int> _speechDelaysMs = new Queue<int>();
         private int _speechRequests;
+        private readonly List<string> _sttCalls = new List<string>();
+        private int _rateLimitedTranscriptions;
 
         public static WebApplication Build(string url, FennovexStandInServer server)
         {
@@ -46,6 +50,8 @@ namespace FennovexStandIn
             app.MapPost("/v1/app/ticket", server.IssueTicket);
             app.MapPost("/v1/app/sign-out", server.SignOut);
             app.MapPost("/v1/translate/speech", server.TranslateSpeechAsync);
+            app.MapPost("/v1/audio/transcriptions", server.TranscribeOpenAiAsync);
+            app.MapPost("/v1/speech-to-text", server.TranscribeElevenLabsAsync);
             foreach (var page in new[] { "/software/gamers-translate", "/account", "/account/devices" })
             {
                 app.MapGet(page, () => server.Page(page));
@@ -112,6 +118,31 @@ namespace FennovexStandIn
                 lock (_lock)
                 {
                     return _speechRequests;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Test-only: the next transcription requests are refused with 429.
+        /// </summary>
+        public void RateLimitTranscriptions(int count)
+        {
+            lock (_lock)
+            {
+                _rateLimitedTranscriptions = count;
+            }
+        }
+
+        /// <summary>
+        /// The speech-to-text calls answered so far, as "provider:model".
+        /// </summary>
+        public string[] SttCalls
+        {
+            get
+            {
+                lock (_lock)
+                {
+                    return _sttCalls.ToArray();
                 }
             }
         }
@@ -248,7 +279,7 @@ namespace FennovexStandIn
         private async Task<IResult> TranslateSpeechAsync(HttpRequest request)
         {
             var form = await request.ReadFormAsync();
-            var (seconds, rmsDb, peak) = MeasureWav(form.Files["audio"]);
+            var (seconds, rmsDb, peak) = MeasureWav(await ReadFileAsync(form.Files["audio"]));
             var target = form["targetLanguage"].ToString();
             int delayMs;
             lock (_lock)
@@ -298,14 +329,86 @@ namespace FennovexStandIn
         }
 
         /// <summary>
-        /// Length in seconds, RMS level in dBFS and peak (0 to 1) of a WAV upload.
+        /// OpenAI-compatible transcription: text plus one scored segment. A clip with no speech
+        /// level gets what such models tend to say over silence, with a high no-speech score.
         /// </summary>
-        private static (double Seconds, double RmsDb, float Peak) MeasureWav(IFormFile file)
+        private async Task<IResult> TranscribeOpenAiAsync(HttpRequest request)
+        {
+            var form = await request.ReadFormAsync();
+            var refused = RefuseTranscription(request, "openai:" + form["model"]);
+            if (refused != null)
+            {
+                return refused;
+            }
+
+            var (text, hasSpeech) = Transcript(MeasureWav(await ReadFileAsync(form.Files["file"])));
+            return Results.Json(new
+            {
+                text,
+                segments = new[]
+                {
+                    new { text, no_speech_prob = hasSpeech ? 0.05 : 0.9, avg_logprob = hasSpeech ? -0.25 : -1.1, compression_ratio = 1.3 }
+                }
+            });
+        }
+
+        /// <summary>
+        /// ElevenLabs-style transcription of a JSON body with base64 audio: text and words with a
+        /// speaker id (speaker_1 for a clip peaking at half scale or more, else speaker_0).
+        /// </summary>
+        private async Task<IResult> TranscribeElevenLabsAsync(HttpRequest request)
+        {
+            using var body = await JsonDocument.ParseAsync(request.Body);
+            var refused = RefuseTranscription(request, "elevenlabs:" + body.RootElement.GetProperty("model_id").GetString());
+            if (refused != null)
+            {
+                return refused;
+            }
+
+            var clip = MeasureWav(Convert.FromBase64String(body.RootElement.GetProperty("file_base64").GetString() ?? string.Empty));
+            var (text, _) = Transcript(clip);
+            return Results.Json(new { text, words = new[] { new { text, speaker_id = clip.Peak >= 0.5f ? "speaker_1" : "speaker_0" } } });
+        }
+
+        private IResult RefuseTranscription(HttpRequest request, string call)
+        {
+            if (string.IsNullOrEmpty(Bearer(request)))
+            {
+                return Results.Json(new { error = new { message = "Missing API key." } }, statusCode: 401);
+            }
+
+            lock (_lock)
+            {
+                _sttCalls.Add(call);
+                if (_rateLimitedTranscriptions > 0)
+                {
+                    _rateLimitedTranscriptions--;
+                    return Results.Json(new { error = new { message = "Rate limit reached." } }, statusCode: 429);
+                }
+            }
+            return null;
+        }
+
+        private static (string Text, bool HasSpeech) Transcript((double Seconds, double RmsDb, float Peak) clip)
+        {
+            return clip.RmsDb > -45
+                ? ($"voice clip of {clip.Seconds:0.0} seconds at {clip.Peak * 100:0} percent", true)
+                : ("Thank you.", false);
+        }
+
+        private static async Task<byte[]> ReadFileAsync(IFormFile file)
         {
             using var stream = new MemoryStream();
-            file.CopyTo(stream);
-            stream.Position = 0;
-            using var reader = new WaveFileReader(stream);
+            await file.CopyToAsync(stream);
+            return stream.ToArray();
+        }
+
+        /// <summary>
+        /// Length in seconds, RMS level in dBFS and peak (0 to 1) of a WAV clip.
+        /// </summary>
+        private static (double Seconds, double RmsDb, float Peak) MeasureWav(byte[] wav)
+        {
+            using var reader = new WaveFileReader(new MemoryStream(wav));
             var samples = new float[reader.SampleCount * reader.WaveFormat.Channels];
             var read = reader.ToSampleProvider().Read(samples, 0, samples.Length);
             var sumSquares = 0.0;
