@@ -36,6 +36,21 @@ namespace GamersTranslate.Tests
             Assert.Equal(new[] { "openai:whisper-1" }, StandIns.Fennovex.SttCalls.Skip(calls));
         }
 
+        [Theory]
+        [InlineData("ElevenLabs", "openai:whisper-1")]
+        [InlineData("OpenAi", "elevenlabs:scribe_v1")]
+        public async Task AServicePastTheTimeoutFallsBackToTheOther(string translator, string fallback)
+        {
+            using var app = await AppAsync("sk-test", "set Translator " + translator);
+            var calls = StandIns.Fennovex.SttCalls.Length;
+            StandIns.Fennovex.DelayNextTranscriptions(7000);
+
+            await app.RunAsync("transcribe " + SpeechWav);
+
+            Assert.Contains("Transcript: voice clip of", app.Output.ToString());
+            Assert.Equal(fallback, StandIns.Fennovex.SttCalls.Skip(calls).Last());
+        }
+
         [Fact]
         public async Task AGroqKeyGoesToGroqModelsAndNeverFallsBackToElevenLabs()
         {

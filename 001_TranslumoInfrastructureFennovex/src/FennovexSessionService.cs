@@ -637,12 +637,12 @@ namespace Translumo.Infrastructure.Fennovex
             await _ticketLock.WaitAsync(cancellationToken).ConfigureAwait(false);
             try
             {
-                if (!forceRefresh && IsTicketReusable(_cachedTicket))
+                // The cached ticket is read once into a local; _ticketLock serialises callers of
+                // this method, but other paths may null the field under _stateLock at any time.
+                var cachedTicket = _cachedTicket;
+                if (!forceRefresh && IsTicketReusable(cachedTicket))
                 {
-                    // The cached ticket is read here without _stateLock; _ticketLock serialises
-                    // callers of this method, but other paths may null the field under _stateLock
-                    // at the same time.
-                    return _cachedTicket!;
+                    return cachedTicket!;
                 }
 
                 string? token;
@@ -913,6 +913,7 @@ namespace Translumo.Infrastructure.Fennovex
             }
 
             var emitQuotaExhausted = false;
+            string? blockedMessage = null;
             lock (_stateLock)
             {
                 if (_currentStatus != null)
@@ -944,6 +945,7 @@ namespace Translumo.Infrastructure.Fennovex
                     emitQuotaExhausted = true;
                     _lastErrorCode = "QUOTA_EXCEEDED";
                     _lastErrorMessage = "Your translation time balance has reached 0. Buy time on fennovex.com to continue.";
+                    blockedMessage = _lastErrorMessage;
                 }
             }
 
@@ -951,9 +953,7 @@ namespace Translumo.Infrastructure.Fennovex
 
             if (emitQuotaExhausted)
             {
-                // _lastErrorMessage is read outside the lock here; another thread may have changed
-                // it since it was set.
-                RaiseTranslationBlocked("QUOTA_EXCEEDED", _lastErrorMessage, true);
+                RaiseTranslationBlocked("QUOTA_EXCEEDED", blockedMessage, true);
             }
 
             return speech;

@@ -104,6 +104,7 @@ namespace Translumo.Processing
             // start, not from the previous session.
             Interlocked.Exchange(ref _lastTranslatedTextTicks, now);
             Interlocked.Exchange(ref _lastSpeechActivityTicks, now);
+            _ctSource?.Dispose();
             _ctSource = new CancellationTokenSource();
 
             try
@@ -552,7 +553,7 @@ namespace Translumo.Processing
                 e.PropertyName == nameof(TranslationConfiguration.StrictVoiceFilter))
             {
                 // Audio captured from the old source is discarded. Capture restarts only while
-                // running, and a failed restart is logged while the service still reports started.
+                // running, and a failed restart stops the service with an error.
                 ResetVoiceSessionState();
 
                 // When stopped, the new settings are picked up by the next StartProcessing.
@@ -570,6 +571,7 @@ namespace Translumo.Processing
                     catch (Exception ex)
                     {
                         _logger.LogError(ex, "Failed to restart audio capture with updated source");
+                        StopProcessingInternal("Failed to start audio capture: " + ex.Message, isError: true);
                     }
                 }
             }

@@ -36,6 +36,7 @@ namespace FennovexStandIn
         private int _speechRequests;
         private readonly List<string> _sttCalls = new List<string>();
         private int _rateLimitedTranscriptions;
+        private readonly Queue<int> _transcriptionDelaysMs = new Queue<int>();
 
         public static WebApplication Build(string url, FennovexStandInServer server)
         {
@@ -130,6 +131,20 @@ namespace FennovexStandIn
             lock (_lock)
             {
                 _rateLimitedTranscriptions = count;
+            }
+        }
+
+        /// <summary>
+        /// Test-only: the next transcription answers wait this long each, in order.
+        /// </summary>
+        public void DelayNextTranscriptions(params int[] delaysMs)
+        {
+            lock (_lock)
+            {
+                foreach (var delay in delaysMs)
+                {
+                    _transcriptionDelaysMs.Enqueue(delay);
+                }
             }
         }
 
@@ -335,7 +350,7 @@ namespace FennovexStandIn
         private async Task<IResult> TranscribeOpenAiAsync(HttpRequest request)
         {
             var form = await request.ReadFormAsync();
-            var refused = RefuseTranscription(request, "openai:" + form["model"]);
+            var refused = await RefuseTranscriptionAsync(request, "openai:" + form["model"]);
             if (refused != null)
             {
                 return refused;
@@ -359,7 +374,7 @@ namespace FennovexStandIn
         private async Task<IResult> TranscribeElevenLabsAsync(HttpRequest request)
         {
             using var body = await JsonDocument.ParseAsync(request.Body);
-            var refused = RefuseTranscription(request, "elevenlabs:" + body.RootElement.GetProperty("model_id").GetString());
+            var refused = await RefuseTranscriptionAsync(request, "elevenlabs:" + body.RootElement.GetProperty("model_id").GetString());
             if (refused != null)
             {
                 return refused;
@@ -370,13 +385,14 @@ namespace FennovexStandIn
             return Results.Json(new { text, words = new[] { new { text, speaker_id = clip.Peak >= 0.5f ? "speaker_1" : "speaker_0" } } });
         }
 
-        private IResult RefuseTranscription(HttpRequest request, string call)
+        private async Task<IResult> RefuseTranscriptionAsync(HttpRequest request, string call)
         {
             if (string.IsNullOrEmpty(Bearer(request)))
             {
                 return Results.Json(new { error = new { message = "Missing API key." } }, statusCode: 401);
             }
 
+            int delayMs;
             lock (_lock)
             {
                 _sttCalls.Add(call);
@@ -385,7 +401,9 @@ namespace FennovexStandIn
                     _rateLimitedTranscriptions--;
                     return Results.Json(new { error = new { message = "Rate limit reached." } }, statusCode: 429);
                 }
+                _transcriptionDelaysMs.TryDequeue(out delayMs);
             }
+            await Task.Delay(delayMs);
             return null;
         }
 

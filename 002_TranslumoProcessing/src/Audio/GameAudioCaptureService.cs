@@ -228,7 +228,7 @@ namespace Translumo.Processing.Audio
                 _capture.RecordingStopped += OnRecordingStopped;
 
                 // Only process loopback gets a fallback. A failure to start any other source
-                // throws to the caller, and _isCapturing stays false.
+                // releases the device and throws to the caller, and _isCapturing stays false.
                 try
                 {
                     _capture.StartRecording();
@@ -241,6 +241,12 @@ namespace Translumo.Processing.Audio
                     _capture.DataAvailable += OnDataAvailable;
                     _capture.RecordingStopped += OnRecordingStopped;
                     _capture.StartRecording();
+                }
+                catch
+                {
+                    DisposeCapture(_capture);
+                    _capture = null;
+                    throw;
                 }
 
                 _isCapturing = true;

@@ -162,7 +162,7 @@ namespace Translumo.Processing.Audio
                             ApiSpeakerId = elResult.ApiSpeakerId 
                         };
                     }
-                    catch (Exception elEx) when (elEx is not OperationCanceledException)
+                    catch (Exception elEx) when (elEx is not OperationCanceledException || !ct.IsCancellationRequested)
                     {
                         lastException = elEx;
                         _logger.LogWarning(elEx, "ElevenLabs STT failed; checking OpenAI fallback.");
@@ -199,7 +199,7 @@ namespace Translumo.Processing.Audio
                             wavBytes, openAiKey, config.OpenAiEndpoint, isoLangCode, ct).ConfigureAwait(false);
                         return new TranscriptionResult { Text = FilterHallucinations(oaiText) };
                     }
-                    catch (Exception oaiEx) when (oaiEx is not OperationCanceledException)
+                    catch (Exception oaiEx) when (oaiEx is not OperationCanceledException || !ct.IsCancellationRequested)
                     {
                         lastException = oaiEx;
                         _logger.LogWarning(oaiEx, isGroqConfigured ? "Groq Whisper STT failed; skipping slow ElevenLabs fallback." : "OpenAI Whisper STT failed; checking ElevenLabs fallback.");

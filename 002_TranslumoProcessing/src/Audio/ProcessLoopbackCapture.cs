@@ -61,6 +61,7 @@ public sealed partial class ProcessLoopbackCapture : IWaveIn, IDisposable
                 return;
             }
 
+            _stopEvent?.Dispose();
             _stopEvent = new ManualResetEvent(false);
             initReady = new ManualResetEventSlim(false);
             initException = null;
@@ -79,8 +80,12 @@ public sealed partial class ProcessLoopbackCapture : IWaveIn, IDisposable
             _captureThread.SetApartmentState(ApartmentState.MTA);
             _captureThread.Start();
             // Waits at most 5 s for the capture thread to signal either a successful Start or a
-            // setup failure. This method holds _sync for that whole time.
-            initReady.Wait(5000);
+            // setup failure; no signal by then counts as a failed start. This method holds _sync
+            // for that whole time.
+            if (!initReady.Wait(5000))
+            {
+                initException = new TimeoutException("Process loopback capture did not start within 5 seconds.");
+            }
             initReady.Dispose();
 
             // A setup failure resets the flag so that a later StartRecording can try again.
