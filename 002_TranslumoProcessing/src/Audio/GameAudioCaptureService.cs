@@ -227,8 +227,9 @@ namespace Translumo.Processing.Audio
                 _capture.DataAvailable += OnDataAvailable;
                 _capture.RecordingStopped += OnRecordingStopped;
 
-                // Only process loopback gets a fallback. A failure to start any other source
-                // releases the device and throws to the caller, and _isCapturing stays false.
+                // Only process loopback gets a fallback. A failure to start any other source, or the
+                // fallback, releases the device and throws to the caller, and _isCapturing stays
+                // false.
                 try
                 {
                     _capture.StartRecording();
@@ -240,7 +241,16 @@ namespace Translumo.Processing.Audio
                     _capture = CreateRenderLoopback(null);
                     _capture.DataAvailable += OnDataAvailable;
                     _capture.RecordingStopped += OnRecordingStopped;
-                    _capture.StartRecording();
+                    try
+                    {
+                        _capture.StartRecording();
+                    }
+                    catch
+                    {
+                        DisposeCapture(_capture);
+                        _capture = null;
+                        throw;
+                    }
                 }
                 catch
                 {
