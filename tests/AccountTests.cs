@@ -52,6 +52,18 @@ namespace GamersTranslate.Tests
         }
 
         [Fact]
+        public async Task AnAccountRefreshPastTheTimeoutIsShownAsANetworkError()
+        {
+            using var app = await TestApp.CreateAsync();
+            await app.ConnectAsync();
+
+            StandIns.Fennovex.DelayNextStatus(16000);
+            await app.RunAsync("account");
+
+            Assert.Contains("Last error: NETWORK_ERROR", app.Output.ToString());
+        }
+
+        [Fact]
         public async Task SignOutForgetsTheTokenHereAndOnTheServer()
         {
             using var app = await TestApp.CreateAsync();

@@ -614,15 +614,15 @@ namespace Translumo.Infrastructure.Fennovex
 
                 return true;
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
                 return false;
             }
             catch (Exception ex)
             {
                 _logger?.LogWarning(ex, "Failed to refresh Fennovex app status");
-                // Any other failure, including malformed JSON, is shown as a network error; the
-                // last known status is kept.
+                // Any other failure, including a request timeout and malformed JSON, is shown as a
+                // network error; the last known status is kept.
                 SetError("NETWORK_ERROR", "Unable to reach api.fennovex.com to verify your balance.");
                 return false;
             }

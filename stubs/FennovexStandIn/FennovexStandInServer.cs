@@ -37,6 +37,7 @@ namespace FennovexStandIn
         private readonly List<string> _sttCalls = new List<string>();
         private int _rateLimitedTranscriptions;
         private readonly Queue<int> _transcriptionDelaysMs = new Queue<int>();
+        private readonly Queue<int> _statusDelaysMs = new Queue<int>();
 
         public static WebApplication Build(string url, FennovexStandInServer server)
         {
@@ -47,7 +48,7 @@ namespace FennovexStandIn
 
             app.MapGet("/connect", server.SignIn);
             app.MapPost("/v1/app/token", server.ExchangeTokenAsync);
-            app.MapGet("/v1/app/status", server.Status);
+            app.MapGet("/v1/app/status", server.StatusAsync);
             app.MapPost("/v1/app/ticket", server.IssueTicket);
             app.MapPost("/v1/app/sign-out", server.SignOut);
             app.MapPost("/v1/translate/speech", server.TranslateSpeechAsync);
@@ -149,6 +150,20 @@ namespace FennovexStandIn
         }
 
         /// <summary>
+        /// Test-only: the next status answers wait this long each, in order.
+        /// </summary>
+        public void DelayNextStatus(params int[] delaysMs)
+        {
+            lock (_lock)
+            {
+                foreach (var delay in delaysMs)
+                {
+                    _statusDelaysMs.Enqueue(delay);
+                }
+            }
+        }
+
+        /// <summary>
         /// The speech-to-text calls answered so far, as "provider:model".
         /// </summary>
         public string[] SttCalls
@@ -212,8 +227,14 @@ namespace FennovexStandIn
             }
         }
 
-        private IResult Status(HttpRequest request)
+        private async Task<IResult> StatusAsync(HttpRequest request)
         {
+            int delayMs;
+            lock (_lock)
+            {
+                _statusDelaysMs.TryDequeue(out delayMs);
+            }
+            await Task.Delay(delayMs);
             lock (_lock)
             {
                 if (!_tokens.TryGetValue(Bearer(request), out var account))
