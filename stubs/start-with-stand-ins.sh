@@ -7,7 +7,7 @@ here="$(cd "$(dirname "$0")" && pwd)"
 port="${FENNOVEX_STANDIN_PORT:-5080}"
 
 dotnet build "$here/FennovexStandIn" --nologo -v quiet >&2
-dotnet build "$here/../005_TranslumoApp" --nologo -v quiet >&2
+dotnet build "$here/../Translumo.App" --nologo -v quiet >&2
 dotnet run --no-build --project "$here/FennovexStandIn" -- "http://127.0.0.1:$port" >&2 &
 server=$!
 trap 'kill $server 2>/dev/null' EXIT
@@ -16,4 +16,4 @@ until curl --silent --noproxy '*' --output /dev/null "http://127.0.0.1:$port/acc
 done
 
 PATH="$here:$PATH" FENNOVEX_BASE_URL="http://127.0.0.1:$port" \
-    dotnet run --no-build --project "$here/../005_TranslumoApp"
+    dotnet run --no-build --project "$here/../Translumo.App"
