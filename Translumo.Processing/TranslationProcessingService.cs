@@ -269,16 +269,16 @@ namespace Translumo.Processing
                 if (_textProcessingConfiguration.AutoClearTexts)
                 {
                     var lastTranslatedTextTicks = Interlocked.Read(ref _lastTranslatedTextTicks);
-                    var idlePauseMs = TimeSpan.FromMilliseconds(_textProcessingConfiguration.AutoClearTextsDelayMs).Ticks;
+                    var autoClearDelayTicks = TimeSpan.FromMilliseconds(_textProcessingConfiguration.AutoClearTextsDelayMs).Ticks;
                     // The flag makes the clear happen once per idle period instead of on every 500
                     // ms tick. With a 5000 ms delay, texts clear once about 5 s after the last
                     // subtitle, and the flag rearms when newer text arrives.
-                    if (!clearedAfterIdle && now - lastTranslatedTextTicks >= idlePauseMs)
+                    if (!clearedAfterIdle && now - lastTranslatedTextTicks >= autoClearDelayTicks)
                     {
                         clearedAfterIdle = true;
                         _chatTextMediator.ClearTexts();
                     }
-                    else if (now - lastTranslatedTextTicks < idlePauseMs)
+                    else if (now - lastTranslatedTextTicks < autoClearDelayTicks)
                     {
                         clearedAfterIdle = false;
                     }

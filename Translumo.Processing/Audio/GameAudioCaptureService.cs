@@ -756,17 +756,16 @@ namespace Translumo.Processing.Audio
                 return null;
             }
 
-            // Despite the name, this value is a sample count, not a window count.
-            int keepWindows = samples.Length;
+            int keepSamples = samples.Length;
             if (trimTail && trailingWindows > VAD_KEEP_TAIL_WINDOWS)
             {
-                keepWindows -= (trailingWindows - VAD_KEEP_TAIL_WINDOWS) * VAD_WINDOW_SAMPLES;
+                keepSamples -= (trailingWindows - VAD_KEEP_TAIL_WINDOWS) * VAD_WINDOW_SAMPLES;
             }
             // 6400 samples = 0.4 s. Trimming never cuts below this, and never goes past the actual
             // length.
             int minSamples = TARGET_SAMPLE_RATE * 2 / 5;
-            keepWindows = Math.Min(samples.Length, Math.Max(keepWindows, minSamples));
-            float[] trimmed = (keepWindows == samples.Length) ? samples : samples.AsSpan(0, keepWindows).ToArray();
+            keepSamples = Math.Min(samples.Length, Math.Max(keepSamples, minSamples));
+            float[] trimmed = (keepSamples == samples.Length) ? samples : samples.AsSpan(0, keepSamples).ToArray();
 
             int speakerId = _speakerDiarization.AnalyzeAndIdentifySpeaker(trimmed, TARGET_SAMPLE_RATE);
             _segmentsSent++;
@@ -1043,7 +1042,7 @@ namespace Translumo.Processing.Audio
             int frames = 0;
             int voicedFrames = 0;
             int periodicFrames = 0;
-            int fricativeFrames = 0;
+            int spectralFrames = 0;
             double rmsSum = 0.0;
             double rmsSquaredSum = 0.0;
             double spectralSpeechPower = 0.0;
@@ -1108,9 +1107,9 @@ namespace Translumo.Processing.Audio
 
                 // Spectral power is summed over only the first 32 frames that are loud enough, to
                 // bound the cost.
-                if (fricativeFrames < 32)
+                if (spectralFrames < 32)
                 {
-                    fricativeFrames++;
+                    spectralFrames++;
                     spectralSpeechPower +=
                         ComputeGoertzelPower(samples, start, frameSize, sampleRate, 180f) +
                         ComputeGoertzelPower(samples, start, frameSize, sampleRate, 450f) +
@@ -1145,8 +1144,8 @@ namespace Translumo.Processing.Audio
             double variance = Math.Max(0.0, (rmsSquaredSum / frames) - (meanRms * meanRms));
             // Relative spread of frame RMS. Speech varies in level; a steady hum or pad has a low
             // value here.
-            double crest = meanRms > 1e-6 ? Math.Sqrt(variance) / meanRms : 0.0;
-            if (periodicFrames == 0 && crest < 0.25)
+            double rmsSpread = meanRms > 1e-6 ? Math.Sqrt(variance) / meanRms : 0.0;
+            if (periodicFrames == 0 && rmsSpread < 0.25)
             {
                 return false;
             }
