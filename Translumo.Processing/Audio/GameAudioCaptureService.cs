@@ -89,7 +89,7 @@ namespace Translumo.Processing.Audio
         /// </summary>
         private const int VAD_MIN_VOICED_WINDOWS = 6;
         private const float VAD_MIN_VOICED_RATIO = 0.4f;
-        private const int VAD_WINDOW_SAMPLES = 512;
+        private const int VAD_WINDOW_SAMPLES = SileroVoiceDetector.WindowSamples;
 
         private readonly ILogger _logger;
         private readonly Func<byte[], int, long, Task> _onUtteranceCaptured;
@@ -622,8 +622,7 @@ namespace Translumo.Processing.Audio
             List<(byte[] wavBytes, int speakerId)> segments = null;
 
             _vadPending.AddRange(samples);
-            const int frame = VAD_WINDOW_SAMPLES;
-            int availableFrames = _vadPending.Count - (_vadPending.Count % frame);
+            int availableFrames = _vadPending.Count - (_vadPending.Count % VAD_WINDOW_SAMPLES);
             if (availableFrames == 0)
             {
                 return null;
@@ -632,7 +631,7 @@ namespace Translumo.Processing.Audio
             float[] pendingArray = _vadPending.GetRange(0, availableFrames).ToArray();
             _vadPending.RemoveRange(0, availableFrames);
 
-            for (int offset = 0; offset < availableFrames; offset += frame)
+            for (int offset = 0; offset < availableFrames; offset += VAD_WINDOW_SAMPLES)
             {
                 float probability;
                 try
@@ -649,8 +648,8 @@ namespace Translumo.Processing.Audio
 
                 // A copy is needed because the window is stored in the pre-roll queue or the
                 // segment after this loop.
-                float[] window = new float[frame];
-                Array.Copy(pendingArray, offset, window, 0, frame);
+                float[] window = new float[VAD_WINDOW_SAMPLES];
+                Array.Copy(pendingArray, offset, window, 0, VAD_WINDOW_SAMPLES);
 
                 var segment = HandleVoiceDetectorWindow(window, probability);
                 if (segment.HasValue)
@@ -1064,7 +1063,7 @@ namespace Translumo.Processing.Audio
 
                 // Quiet frames still count in the level statistics, but pitch and spectrum are
                 // skipped for them.
-                if (rms < 0.010f)
+                if (rms < SPEECH_CONTINUE_RMS)
                 {
                     continue;
                 }

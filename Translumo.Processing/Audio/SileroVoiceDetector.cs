@@ -35,7 +35,7 @@ public sealed class SileroVoiceDetector : IDisposable
     /// <summary>
     /// A scalar (rank-0) tensor holding the 16 kHz rate, reused for every call.
     /// </summary>
-    private readonly DenseTensor<long> _sampleRate = new(new[] { 16000L }, Array.Empty<int>());
+    private readonly DenseTensor<long> _sampleRate = new(new long[] { SampleRate }, Array.Empty<int>());
 
     private SileroVoiceDetector(InferenceSession session)
     {
