@@ -249,7 +249,6 @@ namespace Translumo.Processing.Audio
             bool isGroq = (endpointUrl != null && endpointUrl.Contains("groq.com", StringComparison.OrdinalIgnoreCase)) ||
                           (apiKey != null && apiKey.StartsWith("gsk_", StringComparison.OrdinalIgnoreCase));
 
-            // 1. SMART ENDPOINT NORMALIZATION: 
             // If user selected Groq API Key (gsk_) but Endpoint setting is accidentally default OpenAI URL, force Groq.
             string workingEndpointUrl = endpointUrl;
             if (isGroq)
@@ -276,7 +275,6 @@ namespace Translumo.Processing.Audio
                 return ExtractTranscriptWithSpeaker(body).Text;
             }
 
-            // 2. LOAD BALANCING (GROQ ONLY):
             // Requests alternate between two models so that both rate-limit quotas are shared.
             string primaryModel = Interlocked.Increment(ref _groqRequestCounter) % 2 == 0 ? "whisper-large-v3-turbo" : "whisper-large-v3";
             string secondaryModel = primaryModel == "whisper-large-v3-turbo" ? "whisper-large-v3" : "whisper-large-v3-turbo";
@@ -288,7 +286,7 @@ namespace Translumo.Processing.Audio
                 return ExtractTranscriptWithSpeaker(pBody).Text;
             }
 
-            // 3. FALLBACK ON 429 RATE LIMIT:
+            // A 429 rate limit switches to the other model.
             if (pStatus == System.Net.HttpStatusCode.TooManyRequests)
             {
                 _logger.LogInformation("Groq {PrimaryModel} hit 429 RPM limit; switching immediately to {SecondaryModel}.", primaryModel, secondaryModel);
@@ -457,7 +455,7 @@ namespace Translumo.Processing.Audio
             int? speakerId = TryExtractSpeakerId(root);
             string transcript = string.Empty;
 
-            // 1. TOP-LEVEL NON-SPEECH FILTERING:
+            // Non-speech segments are filtered at the top level first, then in the data node.
             if (TryExtractFilteredSegmentsText(root, out string filteredRootText))
             {
                 return new TranscriptionResult { Text = filteredRootText, ApiSpeakerId = speakerId };
@@ -470,7 +468,6 @@ namespace Translumo.Processing.Audio
                     speakerId = TryExtractSpeakerId(dataNode);
                 }
 
-                // 2. DATA-NODE NON-SPEECH FILTERING:
                 if (TryExtractFilteredSegmentsText(dataNode, out string filteredDataText))
                 {
                     return new TranscriptionResult { Text = filteredDataText, ApiSpeakerId = speakerId };

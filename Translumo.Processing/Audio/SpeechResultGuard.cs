@@ -48,7 +48,6 @@ public static class SpeechResultGuard
         reason = null;
         var trimmed = translatedText?.Trim();
 
-        // 1) Empty.
         if (string.IsNullOrEmpty(trimmed))
         {
             reason = "empty translation";
@@ -58,16 +57,16 @@ public static class SpeechResultGuard
         var sourceIsTarget = !string.IsNullOrEmpty(sourceIso)
             && string.Equals(sourceIso, targetIso, System.StringComparison.OrdinalIgnoreCase);
 
-        // 2) The relay itself reported that this line was not translated.
+        // The relay itself reported that this line was not translated.
         if (translatedFlag == false && !sourceIsTarget && !IsClearlyInNonLatinTarget(trimmed, targetIso))
         {
             reason = "relay reported the line as not translated";
             return false;
         }
 
-        // 3) No speech actually transcribed — without source text the line cannot be validated,
-        //    and the relay may have produced a description of the audio instead of a translation.
-        //    A sub-2-letter transcript ("Hm", an interjection) is as non-validatable as empty.
+        // No speech actually transcribed — without source text the line cannot be validated,
+        // and the relay may have produced a description of the audio instead of a translation.
+        // A sub-2-letter transcript ("Hm", an interjection) is as non-validatable as empty.
         if (originalText != null && CountLetters(originalText) < 2)
         {
             reason = "no speech in the transcript";
@@ -85,7 +84,7 @@ public static class SpeechResultGuard
             return false;
         }
 
-        // 4) The model answered/commented instead of translating.
+        // The model answered/commented instead of translating.
         if (AssistantChatterRegex.IsMatch(trimmed))
         {
             reason = "model reply instead of a translation";
@@ -100,9 +99,9 @@ public static class SpeechResultGuard
             return false;
         }
 
-        // 5) Backstop: too few letters in the target's script means the model echoed the
-        //    source instead of translating.
-        //    Example: bg→el, relay restates the Bulgarian input in Cyrillic ("да ме").
+        // Backstop: too few letters in the target's script means the model echoed the
+        // source instead of translating.
+        // Example: bg→el, relay restates the Bulgarian input in Cyrillic ("да ме").
         if (!sourceIsTarget)
         {
             var scriptRatio = TargetScriptRatio(trimmed, targetIso);
