@@ -436,9 +436,7 @@ namespace Translumo.Infrastructure.Fennovex
                 // The loop runs until a /callback request arrives, the 5-minute limit fires, or
                 // CancelConnect is called; cancellation surfaces as OperationCanceledException and
                 // is reported as CONNECT_TIMEOUT.
-                var callback = await WaitForLoopbackCallbackAsync(listener, stateToken, connectCts.Token).ConfigureAwait(false);
-                var authorizationCode = callback.Item1;
-                var callbackError = callback.Item2;
+                var (authorizationCode, callbackError) = await WaitForLoopbackCallbackAsync(listener, stateToken, connectCts.Token).ConfigureAwait(false);
 
                 if (!string.IsNullOrWhiteSpace(callbackError))
                 {

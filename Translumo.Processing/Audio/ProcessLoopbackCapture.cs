@@ -15,7 +15,7 @@ public sealed partial class ProcessLoopbackCapture : IWaveIn, IDisposable
 {
     // Requires Windows 10 build 19041 or later and the AudioClient*_ActivationParams struct.
     private const string VIRTUAL_AUDIO_DEVICE_PROCESS_LOOPBACK = "VAD\\Process_Loopback";
-    private const int AUDIOCLNT_SHAREMODE_SHARED = 0;
+    private const int AUDCLNT_SHAREMODE_SHARED = 0;
     private const uint AUDCLNT_STREAMFLAGS_LOOPBACK = 0x00020000;
     private const uint AUDCLNT_STREAMFLAGS_EVENTCALLBACK = 0x00040000;
     private const uint AUDCLNT_STREAMFLAGS_SRC_DEFAULT_QUALITY = 0x08000000;
@@ -166,7 +166,7 @@ public sealed partial class ProcessLoopbackCapture : IWaveIn, IDisposable
                 // The buffer duration is in 100 ns units, so 200000 = 20 ms. Periodicity must be 0
                 // in shared mode.
                 var hr = audioClient.Initialize(
-                    AUDIOCLNT_SHAREMODE_SHARED,
+                    AUDCLNT_SHAREMODE_SHARED,
                     loopbackFlags,
                     200000,
                     0,
@@ -178,7 +178,7 @@ public sealed partial class ProcessLoopbackCapture : IWaveIn, IDisposable
                 {
                     var fallbackFlags = AUDCLNT_STREAMFLAGS_LOOPBACK | AUDCLNT_STREAMFLAGS_EVENTCALLBACK;
                     hr = audioClient.Initialize(
-                        AUDIOCLNT_SHAREMODE_SHARED,
+                        AUDCLNT_SHAREMODE_SHARED,
                         fallbackFlags,
                         200000,
                         0,
@@ -194,7 +194,7 @@ public sealed partial class ProcessLoopbackCapture : IWaveIn, IDisposable
                                        | AUDCLNT_STREAMFLAGS_SRC_DEFAULT_QUALITY
                                        | AUDCLNT_STREAMFLAGS_AUTOCONVERTPCM;
                     hr = audioClient.Initialize(
-                        AUDIOCLNT_SHAREMODE_SHARED,
+                        AUDCLNT_SHAREMODE_SHARED,
                         pollingFlags,
                         200000,
                         0,

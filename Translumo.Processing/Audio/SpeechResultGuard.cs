@@ -76,7 +76,7 @@ public static class SpeechResultGuard
         // Unchanged output is only a bug when translating into a different language — use cases
         // with target == source legitimately get the text back unchanged.
         if (!sourceIsTarget && originalText != null &&
-            System.String.Equals(Normalize(originalText), Normalize(trimmed),
+            string.Equals(Normalize(originalText), Normalize(trimmed),
                 System.StringComparison.OrdinalIgnoreCase) &&
             !IsClearlyInNonLatinTarget(trimmed, targetIso))
         {
